@@ -1,0 +1,13 @@
+using System.ComponentModel;
+
+namespace Alnotor
+{
+    public enum LoggerFilterType
+    {
+        [Description(@"IP адрес")]
+        IP,
+
+        [Description(@"Вызываемая функция")]
+        FUNCTION
+    }
+}

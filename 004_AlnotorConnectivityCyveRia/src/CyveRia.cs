@@ -1,0 +1,28 @@
+using System.ComponentModel;
+
+namespace Alnotor.Connectivity.CyveRia
+{
+    public class CyveRia : ConnectorBase
+    {
+        public CyveRia()
+        {
+            _getSSCCTimeOut = 10;
+        }
+
+        [
+        DisplayName("Тайм-аут запроса SSCC - кода(сек.)"),
+        Description("Свойство определяет, таймаут запроса на получение SSCC - кода, передоваемого системой CyveRia. Значение указывается в секундах")
+        ]
+        public int GetSSCCTimeOut
+        {
+            get
+            {
+                return _getSSCCTimeOut;
+            }
+            set
+            {
+                _getSSCCTimeOut = value;
+            }
+        }
+    }
+}

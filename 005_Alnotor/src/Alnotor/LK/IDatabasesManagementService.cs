@@ -1,0 +1,13 @@
+using Alnotor.LK.Models;
+using System.Threading.Tasks;
+
+namespace Alnotor.LK
+{
+    public interface IDatabasesManagementService
+    {
+        Task CreateOrChangeDatabase(DatabaseDTO databaseInfo);
+        Task DeleteDatabase(DatabaseForDeletionDTO databaseInfo);
+        /// <summary>Отправляет запрос на добавление или изменение новой базы данных в Личном кабинете, затем запрос на удаление старой</summary>
+        Task ChangeDatabaseIfIdIsNew(DatabaseForDeletionDTO oldDatabaseInfo, DatabaseDTO newDatabaseInfo);
+    }
+}
