@@ -381,7 +381,7 @@ namespace Alnotor.Infrastructure
                 if (string.IsNullOrEmpty(path))
                     path = PATH_SERVER;
 
-                return IsUpdateAvailableFullInfo(path, name, versionCurrent, updateTags, "", true);
+                return IsUpdateAvailableFullInfo(path, name, versionCurrent, name, updateTags, true);
             }
             catch (Exception)
             {

@@ -1,0 +1,9 @@
+namespace Alnotor
+{
+    /// <summary>
+    /// Настройки фильтра журнала (см. ILoggerDebugSettings)
+    /// </summary>
+    public class LoggerFilterSettings
+    {
+    }
+}

@@ -1,0 +1,35 @@
+/*
+ * Examples of the product's libraries, one sub-command per library:
+ *   update <product> <currentVersion> [tags]         CheckUpdate against UpdatesBasePath (common.config)
+ *   update-local <folder> <product> <currentVersion> CheckUpdate in a local folder
+ *   reboot                                           PendingRebootChecker
+ */
+using System;
+
+namespace Alnotor.Examples
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length == 0)
+                return Usage();
+
+            switch (args[0])
+            {
+                case "update":
+                case "update-local":
+                case "reboot":
+                    return CoreExample.Run(args);
+                default:
+                    return Usage();
+            }
+        }
+
+        private static int Usage()
+        {
+            Console.Error.WriteLine("Usage: Alnotor.Examples.exe update|update-local|reboot ...");
+            return 1;
+        }
+    }
+}

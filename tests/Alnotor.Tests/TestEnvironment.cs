@@ -1,0 +1,106 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+// Tests share the Statistic singleton, the common folder and the error stream.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Alnotor.Tests
+{
+    /// <summary>
+    /// Helpers: the stand-in server on a free loopback port, the examples program as a child
+    /// process, the error stream that Log writes to, the repository's sample data.
+    /// </summary>
+    public static class TestEnvironment
+    {
+        public static string Root
+        {
+            get
+            {
+                var dir = AppDomain.CurrentDomain.BaseDirectory;
+                while (!File.Exists(Path.Combine(dir, "Directory.Build.props")))
+                    dir = Path.GetDirectoryName(dir);
+                return dir;
+            }
+        }
+
+        public static string Data(string relative) => Path.Combine(Root, "examples", "data", relative);
+
+        public static StubServer.Server StartServer(params (string route, string folder)[] routes)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var server = new StubServer.Server(port);
+            foreach (var (route, folder) in routes)
+                server.Folders[route] = folder;
+            server.Start();
+            return server;
+        }
+
+        public static string TempFolder()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "alnotor-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>
+        /// Runs the examples program under mono; returns its exit code and output (stdout + stderr).
+        /// </summary>
+        public static (int code, string output) RunExample(string registryPath, params string[] args)
+        {
+            var info = new ProcessStartInfo("mono")
+            {
+                Arguments = "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Alnotor.Examples.exe") + "\" " +
+                            string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")),
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            if (registryPath != null)
+                info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registryPath;
+            using (var process = Process.Start(info))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return (process.ExitCode, output + error.Result);
+            }
+        }
+
+        /// <summary>
+        /// Writes a value into a Mono registry folder (HKLM), as MONO_REGISTRY_PATH expects it.
+        /// </summary>
+        public static void SetRegistryValue(string registryPath, string key, string name, string type, string value)
+        {
+            var dir = Path.Combine(registryPath, "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "values.xml"),
+                $"<values><value name=\"{name}\" type=\"{type}\">{value}</value></values>");
+        }
+
+        /// <summary>
+        /// Runs the action with Console.Error captured; returns what was written to it.
+        /// </summary>
+        public static string CaptureLog(Action action)
+        {
+            var saved = Console.Error;
+            var writer = new StringWriter();
+            Console.SetError(writer);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetError(saved);
+            }
+            return writer.ToString();
+        }
+    }
+}
