@@ -3,6 +3,7 @@
  *   update <product> <currentVersion> [tags]         CheckUpdate against UpdatesBasePath (common.config)
  *   update-local <folder> <product> <currentVersion> CheckUpdate in a local folder
  *   reboot                                           PendingRebootChecker
+ *   stats <file> <password> <collectorUrl>           Statistic: events into an encrypted SQLite file, then a send
  */
 using System;
 
@@ -21,6 +22,8 @@ namespace Alnotor.Examples
                 case "update-local":
                 case "reboot":
                     return CoreExample.Run(args);
+                case "stats" when args.Length >= 4:
+                    return StatisticsExample.Run(args[1], args[2], args[3]);
                 default:
                     return Usage();
             }
@@ -28,7 +31,7 @@ namespace Alnotor.Examples
 
         private static int Usage()
         {
-            Console.Error.WriteLine("Usage: Alnotor.Examples.exe update|update-local|reboot ...");
+            Console.Error.WriteLine("Usage: Alnotor.Examples.exe update|update-local|reboot|stats ...");
             return 1;
         }
     }

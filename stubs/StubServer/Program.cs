@@ -2,6 +2,7 @@
  * Stand-in server for the outside services that the product calls and that can't be had here.
  * It listens on http://127.0.0.1:PORT/ only and has one route per stood-in service:
  *   files=<folder>     GET/HEAD: the update server, serving the files of a folder.
+ *   collector=<folder> POST /statistics...: the statistics collector, saving each upload in the folder.
  * Usage: StubServer.exe <port> [files=<folder>] ...
  */
 using System;

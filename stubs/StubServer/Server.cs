@@ -72,6 +72,8 @@ namespace StubServer
         {
             if ((request.HttpMethod == "GET" || request.HttpMethod == "HEAD") && Folders.ContainsKey("files"))
                 return FileRoute.Serve(Folders["files"], request, response);
+            if (request.HttpMethod == "POST" && request.Url.AbsolutePath.StartsWith("/statistics") && Folders.ContainsKey("collector"))
+                return CollectorRoute.Save(Folders["collector"], request, response);
             response.StatusCode = 404;
             return "no route";
         }

@@ -42,6 +42,20 @@ namespace Alnotor.Tests
             return server;
         }
 
+        /// <summary>
+        /// The file that the Yandex Metrica stand-in appends its reports to, in the folder that
+        /// YandexMetricaEventProcessor gives it.
+        /// </summary>
+        public static string YandexReports
+        {
+            get
+            {
+                var common = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Alnotor");
+                var folder = Directory.Exists(common) ? Path.Combine(common, "Statistic\\YandexMetrica") : Path.Combine(Path.GetTempPath(), "YandexMetricaTemp");
+                return Path.Combine(folder, "reports.log");
+            }
+        }
+
         public static string TempFolder()
         {
             var dir = Path.Combine(Path.GetTempPath(), "alnotor-tests-" + Guid.NewGuid().ToString("N"));

@@ -308,7 +308,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
                 yield return evnt;
                 count++;
 
-                if (!_timeStarted || cancelation.Cancel)
+                if (!this.Enabled || cancelation.Cancel)
                 {
                     break;
                 }

@@ -1,0 +1,10 @@
+namespace Alnotor.Infrastructure.Statistics
+{
+    /// <summary>
+    /// Тип обработчика статистики
+    /// </summary>
+    public enum TargetStatisticType
+    {
+        YandexMetricaJson,
+    }
+}
