@@ -4,6 +4,7 @@
  *   update-local <folder> <product> <currentVersion> CheckUpdate in a local folder
  *   reboot                                           PendingRebootChecker
  *   stats <file> <password> <collectorUrl>           Statistic: events into an encrypted SQLite file, then a send
+ *   wizard <page[:seconds]>... [choice=value]...     the WH15 install wizard's statistics
  */
 using System;
 
@@ -24,6 +25,8 @@ namespace Alnotor.Examples
                     return CoreExample.Run(args);
                 case "stats" when args.Length >= 4:
                     return StatisticsExample.Run(args[1], args[2], args[3]);
+                case "wizard":
+                    return WizardExample.Run(args);
                 default:
                     return Usage();
             }
@@ -31,7 +34,7 @@ namespace Alnotor.Examples
 
         private static int Usage()
         {
-            Console.Error.WriteLine("Usage: Alnotor.Examples.exe update|update-local|reboot|stats ...");
+            Console.Error.WriteLine("Usage: Alnotor.Examples.exe update|update-local|reboot|stats|wizard ...");
             return 1;
         }
     }

@@ -62,29 +62,11 @@ namespace Alnotor.Tests
             return data;
         }
 
-        private static IData Row(string file, string table, object id, string idField = "Name")
-        {
-            var sqlite = new SQLiteFile(file, PASSWORD);
-            Assert.True(sqlite.Open(false));
-            try
-            {
-                return sqlite.GetByField(sqlite.GetTable(table), idField, id).FirstOrDefault();
-            }
-            finally
-            {
-                sqlite.Close();
-            }
-        }
+        private IData Row(string table, object id) => TestEnvironment.Row(DbFile, PASSWORD, table, id);
 
-        private IData Row(string table, object id) => Row(DbFile, table, id);
+        private static IData Row(string file, string table, object id) => TestEnvironment.Row(file, PASSWORD, table, id);
 
-        private static object Field(IData data, string name) => data.Fields.First(field => field.Key == name).Value;
-
-        private static void WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++)
-                Thread.Sleep(100);
-        }
+        private static object Field(IData data, string name) => TestEnvironment.Field(data, name);
 
         [Fact]
         public void EventsAreStoredInTheEncryptedFile()
@@ -154,7 +136,7 @@ namespace Alnotor.Tests
             Assert.True(Statistic.Instance.SendEvent(new SimpleEvent(Data("Rows", "B"))));
             Assert.False(Statistic.Instance.SendEvent(new SimpleEvent(Data("Rows", "C"))));
 
-            WaitFor(() => Collected.Length > 0);
+            TestEnvironment.WaitFor(() => Collected.Length > 0);
             Statistic.Instance.Stop();
             Thread.Sleep(300);
 

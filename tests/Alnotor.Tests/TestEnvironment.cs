@@ -1,8 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using Alnotor.Infrastructure.Statistics.Storage;
+using Alnotor.Infrastructure.Statistics.Storage.SQLite;
 using Xunit;
 
 // Tests share the Statistic singleton, the common folder and the error stream.
@@ -56,6 +59,40 @@ namespace Alnotor.Tests
             }
         }
 
+        /// <summary>
+        /// The sender utility's log: in the common Logs folder when it exists, else beside the utility.
+        /// </summary>
+        public static string SenderLog(string utilityFolder)
+        {
+            var common = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Alnotor\\Logs");
+            return Path.Combine(Directory.Exists(common) ? common : utilityFolder, "StatisticSendingUtil.log");
+        }
+
+        public static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+                System.Threading.Thread.Sleep(100);
+        }
+
+        /// <summary>
+        /// The row of a statistics file (SQLiteFile with its password) by its Id, or null.
+        /// </summary>
+        public static IData Row(string file, string password, string table, object id, string idField = "Name")
+        {
+            var sqlite = new SQLiteFile(file, password);
+            Assert.True(sqlite.Open(false));
+            try
+            {
+                return sqlite.GetByField(sqlite.GetTable(table), idField, id).FirstOrDefault();
+            }
+            finally
+            {
+                sqlite.Close();
+            }
+        }
+
+        public static object Field(IData data, string name) => data.Fields.First(field => field.Key == name).Value;
+
         public static string TempFolder()
         {
             var dir = Path.Combine(Path.GetTempPath(), "alnotor-tests-" + Guid.NewGuid().ToString("N"));
@@ -63,19 +100,24 @@ namespace Alnotor.Tests
             return dir;
         }
 
+        public static (int code, string output) RunExample(string registryPath, params string[] args) =>
+            RunProgram("Alnotor.Examples.exe", registryPath, args);
+
         /// <summary>
-        /// Runs the examples program under mono; returns its exit code and output (stdout + stderr).
+        /// Runs a program of the test's folder under mono, with its libraries on MONO_PATH;
+        /// returns its exit code and output (stdout + stderr).
         /// </summary>
-        public static (int code, string output) RunExample(string registryPath, params string[] args)
+        public static (int code, string output) RunProgram(string program, string registryPath, params string[] args)
         {
             var info = new ProcessStartInfo("mono")
             {
-                Arguments = "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Alnotor.Examples.exe") + "\" " +
+                Arguments = "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program) + "\" " +
                             string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")),
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
+            info.EnvironmentVariables["MONO_PATH"] = AppDomain.CurrentDomain.BaseDirectory;
             if (registryPath != null)
                 info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registryPath;
             using (var process = Process.Start(info))
