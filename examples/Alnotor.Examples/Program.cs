@@ -5,6 +5,7 @@
  *   reboot                                           PendingRebootChecker
  *   stats <file> <password> <collectorUrl>           Statistic: events into an encrypted SQLite file, then a send
  *   wizard <page[:seconds]>... [choice=value]...     the WH15 install wizard's statistics
+ *   lk user|register|change|delete|logout ...        the personal-account client
  */
 using System;
 
@@ -27,6 +28,8 @@ namespace Alnotor.Examples
                     return StatisticsExample.Run(args[1], args[2], args[3]);
                 case "wizard":
                     return WizardExample.Run(args);
+                case "lk":
+                    return LKExample.Run(args);
                 default:
                     return Usage();
             }
@@ -34,7 +37,7 @@ namespace Alnotor.Examples
 
         private static int Usage()
         {
-            Console.Error.WriteLine("Usage: Alnotor.Examples.exe update|update-local|reboot|stats|wizard ...");
+            Console.Error.WriteLine("Usage: Alnotor.Examples.exe update|update-local|reboot|stats|wizard|lk ...");
             return 1;
         }
     }

@@ -3,6 +3,7 @@
  * It listens on http://127.0.0.1:PORT/ only and has one route per stood-in service:
  *   files=<folder>     GET/HEAD: the update server, serving the files of a folder.
  *   collector=<folder> POST /statistics...: the statistics collector, saving each upload in the folder.
+ *   (always)           POST /lk/info/, /lk/deleted/: the personal account's database API.
  * Usage: StubServer.exe <port> [files=<folder>] ...
  */
 using System;

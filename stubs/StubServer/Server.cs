@@ -27,6 +27,8 @@ namespace StubServer
         /// </summary>
         public Dictionary<string, string> Folders { get; } = new Dictionary<string, string>();
 
+        public LKRoute LK { get; } = new LKRoute();
+
         public void Start()
         {
             _listener.Start();
@@ -74,6 +76,8 @@ namespace StubServer
                 return FileRoute.Serve(Folders["files"], request, response);
             if (request.HttpMethod == "POST" && request.Url.AbsolutePath.StartsWith("/statistics") && Folders.ContainsKey("collector"))
                 return CollectorRoute.Save(Folders["collector"], request, response);
+            if (request.HttpMethod == "POST" && request.Url.AbsolutePath.StartsWith("/lk/"))
+                return LK.Handle(request, response);
             response.StatusCode = 404;
             return "no route";
         }
