@@ -15,7 +15,7 @@ namespace Alnotor.Connectivity.CyveRia
     /// <summary>
     /// Загрузка/Выгрузка
     /// </summary>
-    public class CyveRia : ConnectorTypical, IDisposable
+    public partial class CyveRia : ConnectorTypical, IDisposable
     {
         #region Const
 
@@ -53,17 +53,6 @@ namespace Alnotor.Connectivity.CyveRia
 
         private LifeCycleConnectorCyveRia lifeCycle = new LifeCycleConnectorCyveRia();
 
-        #region Constructor
-
-        /// <summary>
-        /// Конструктор
-        /// </summary>
-        public CyveRia()
-        {
-        }
-
-        #endregion
-
         #region Properties
 
         /// <summary>
@@ -75,11 +64,6 @@ namespace Alnotor.Connectivity.CyveRia
         /// Настройки. Режим отладки - логгировать полностью Request/Response и Exceptions
         /// </summary>
         public bool MessageLogs { get; set; }
-
-        /// <summary>
-        /// Время ожидания для метода GetSSCC в секундахх
-        /// </summary>        
-        public int GetSSCCTimeOut { get; set; }
 
         /// <summary>
         /// Время ожидания для метода GetSSCC в миллисекундах

@@ -2,8 +2,10 @@ using System.ComponentModel;
 
 namespace Alnotor.Connectivity.CyveRia
 {
-    public class CyveRia : ConnectorBase
+    public partial class CyveRia
     {
+        private int _getSSCCTimeOut;
+
         public CyveRia()
         {
             _getSSCCTimeOut = 10;

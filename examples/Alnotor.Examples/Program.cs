@@ -6,6 +6,7 @@
  *   stats <file> <password> <collectorUrl>           Statistic: events into an encrypted SQLite file, then a send
  *   wizard <page[:seconds]>... [choice=value]...     the WH15 install wizard's statistics
  *   lk user|register|change|delete|logout ...        the personal-account client
+ *   cyveria <serverUri|Test> <messageLogs> <documentsFolder> <logFolder> <call> ...   the CyveRia connector
  */
 using System;
 
@@ -30,6 +31,8 @@ namespace Alnotor.Examples
                     return WizardExample.Run(args);
                 case "lk":
                     return LKExample.Run(args);
+                case "cyveria" when args.Length >= 7:
+                    return CyveRiaExample.Run(args);
                 default:
                     return Usage();
             }
@@ -37,7 +40,7 @@ namespace Alnotor.Examples
 
         private static int Usage()
         {
-            Console.Error.WriteLine("Usage: Alnotor.Examples.exe update|update-local|reboot|stats|wizard|lk ...");
+            Console.Error.WriteLine("Usage: Alnotor.Examples.exe update|update-local|reboot|stats|wizard|lk|cyveria ...");
             return 1;
         }
     }

@@ -4,6 +4,8 @@
  *   files=<folder>     GET/HEAD: the update server, serving the files of a folder.
  *   collector=<folder> POST /statistics...: the statistics collector, saving each upload in the folder.
  *   (always)           POST /lk/info/, /lk/deleted/: the personal account's database API.
+ *   [cyveria=<file>]   POST .../alnotor/getNewSscc, .../alnotor/getCodeDetails: the CyveRia server,
+ *                      with the codes of cyveria-codes.json beside the program unless a file is given.
  * Usage: StubServer.exe <port> [files=<folder>] ...
  */
 using System;

@@ -76,6 +76,8 @@ namespace StubServer
                 return FileRoute.Serve(Folders["files"], request, response);
             if (request.HttpMethod == "POST" && request.Url.AbsolutePath.StartsWith("/statistics") && Folders.ContainsKey("collector"))
                 return CollectorRoute.Save(Folders["collector"], request, response);
+            if (request.HttpMethod == "POST" && request.Url.AbsolutePath.Contains("/alnotor/"))
+                return CyveRiaRoute.Handle(Folders.ContainsKey("cyveria") ? Folders["cyveria"] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cyveria-codes.json"), request, response);
             if (request.HttpMethod == "POST" && request.Url.AbsolutePath.StartsWith("/lk/"))
                 return LK.Handle(request, response);
             response.StatusCode = 404;

@@ -1,6 +1,7 @@
 using System;
 using Alnotor.Connectivity.CyveRia.Model;
 using Alnotor.Warehouse;
+using Document = Alnotor.Connectivity.CyveRia.Model.Document;
 
 namespace Alnotor.Connectivity.CyveRia.Invoke
 {
