@@ -37,7 +37,7 @@ namespace Alnotor.Examples
             Console.WriteLine("ComputerInfoEvent: " + Statistic.Instance.SendEvent(new ComputerInfoEvent(false)));
             var metrica = new YandexMetricaData("ExampleRun");
             metrica.Add("File", file);
-            Console.WriteLine("YandexMetricaEvent ExampleRun: " + Statistic.Instance.SendEvent(new YandexMetricaEvent(metrica, true)));
+            Console.WriteLine("YandexMetricaEvent ExampleRun (Yandex Metrica processor only, so no storage): " + Statistic.Instance.SendEvent(new YandexMetricaEvent(metrica, true)));
 
             Console.WriteLine("RequestSend to " + collectorUrl + ": " + Statistic.Instance.RequestSend());
             Statistic.Instance.Stop();

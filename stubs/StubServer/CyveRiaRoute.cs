@@ -18,10 +18,10 @@ using Newtonsoft.Json.Linq;
 
 namespace StubServer
 {
-    public class CyveRiaRoute
+    public static class CyveRiaRoute
     {
         private const string COMPANY_PREFIX = "04607000";
-        private static long _serial = DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond % 100000000;
+        private static long _serial = DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond % 10000000;
 
         public static string Handle(string codesFile, HttpListenerRequest request, HttpListenerResponse response)
         {
