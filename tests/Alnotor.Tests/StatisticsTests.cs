@@ -110,7 +110,7 @@ namespace Alnotor.Tests
                 Send(DictionaryAggregateData.CreateIntMaxCounter("Counters", "Max", value, value));
             foreach (var value in new[] { 4, 8, 2 })
                 Send(DictionaryAggregateData.CreateIntAVGCounter("Counters", "IntAvg", value, value));
-            foreach (var value in new[] { 1.5, 2.5, 3.5 })
+            foreach (var value in new[] { 1.0, 1.5, 4.0 })
                 Send(DictionaryAggregateData.CreateDoubleAVGCounter("Counters", "DoubleAvg", value, value));
             for (int i = 0; i < 3; i++)
                 Send(DictionaryAggregateData.CreatePerDayCounter("Counters", "PerDay", DateTime.Now));
@@ -121,7 +121,7 @@ namespace Alnotor.Tests
             var intAvg = Row("Counters", "IntAvg");
             Assert.Equal(5, Convert.ToInt32(Field(intAvg, "AVG")));
             Assert.Equal(8, Field(intAvg, "MaxValue"));
-            Assert.Equal(3.0, Convert.ToDouble(Field(Row("Counters", "DoubleAvg"), "AVG")));
+            Assert.Equal(2.75, Field(Row("Counters", "DoubleAvg"), "AVG"));
             Assert.Equal(3, Field(Row("Counters", "PerDay"), "Value"));
         }
 

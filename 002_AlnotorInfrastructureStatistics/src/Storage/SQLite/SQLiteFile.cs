@@ -206,7 +206,11 @@ namespace Alnotor.Infrastructure.Statistics.Storage.SQLite
             if (type == typeof(DateTime))
                 return reader.GetDateTime(i);
             var value = reader.GetValue(i);
-            return type == typeof(byte[]) ? value : Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+            if (type == typeof(byte[]))
+                return value;
+            // Значение, которое объявленный тип столбца не вмещает без потерь (REAL в INT), возвращается как хранится
+            var converted = Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+            return Equals(Convert.ChangeType(converted, value.GetType(), CultureInfo.InvariantCulture), value) ? converted : value;
         }
     }
 }
