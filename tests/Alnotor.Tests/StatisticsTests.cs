@@ -157,13 +157,15 @@ namespace Alnotor.Tests
             Init(storage, sender: new PeriodicSender(_server.Url + "statistics", TimeSpan.FromDays(7)));
             Statistic.Instance.SendEvent(new SimpleEvent(Data("Rows", "A", ("Text", "sent"))));
 
-            Assert.True(Statistic.Instance.RequestSend());
-            Assert.Equal("sent", Field(Row(Collected.Single(), "Rows", "A"), "Text"));
+            for (int i = 0; i < 3; i++)
+                Assert.True(Statistic.Instance.RequestSend());
+            Assert.Equal(3, Collected.Length);
+            Assert.All(Collected, file => Assert.Equal("sent", Field(Row(file, "Rows", "A"), "Text")));
 
             Assert.False(new PeriodicSender(_server.Url + "statistics", TimeSpan.Zero, false).Send(storage));
             Assert.False(new PeriodicSender("", TimeSpan.Zero).Send(storage));
             Assert.False(new PeriodicSender(_server.Url + "nothing-here", TimeSpan.Zero).Send(storage));
-            Assert.Single(Collected);
+            Assert.Equal(3, Collected.Length);
         }
 
         [Fact]

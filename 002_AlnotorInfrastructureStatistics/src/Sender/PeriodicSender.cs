@@ -75,8 +75,8 @@ namespace Alnotor.Infrastructure.Statistics.Sender
                         }
                     }
                 }
-                response = (HttpWebResponse)request.GetResponse();
-                if (response.StatusCode != HttpStatusCode.OK) return false;
+                using (response = (HttpWebResponse)request.GetResponse())
+                    if (response.StatusCode != HttpStatusCode.OK) return false;
             }
             catch (Exception)
             {
