@@ -3,6 +3,7 @@
  * base classes and the document event attribute, as a connector overrides and uses them.
  */
 using System;
+using Alnotor.Warehouse.Main;
 
 namespace Alnotor.Warehouse
 {

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Alnotor.Collections;
 
-namespace Alnotor.Warehouse
+namespace Alnotor.Warehouse.Main
 {
     public class Document
     {
@@ -22,7 +22,10 @@ namespace Alnotor.Warehouse
 
         public void SetField(string name, object value) => Fields[name] = value;
     }
+}
 
+namespace Alnotor.Warehouse
+{
     public class DocumentTableCollection : List<DocumentTable>
     {
         public DocumentTable FindByName(string name) => Find(table => table.Name == name);

@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Alnotor.Warehouse.Main;
 using Newtonsoft.Json;
 
 namespace Alnotor.Warehouse

@@ -1,7 +1,6 @@
 using System;
 using Alnotor.Connectivity.CyveRia.Model;
 using Alnotor.Warehouse;
-using Document = Alnotor.Connectivity.CyveRia.Model.Document;
 using Newtonsoft.Json;
 
 namespace Alnotor.Connectivity.CyveRia.Config
