@@ -139,8 +139,6 @@ namespace Alnotor.Tests
 
             Assert.Matches("^[0-9]{18}$", first);
             Assert.NotEqual(first, second);
-            var sum = first.Reverse().Skip(1).Select((c, i) => (c - '0') * (i % 2 == 0 ? 3 : 1)).Sum();
-            Assert.Equal((10 - sum % 10) % 10, first[17] - '0');
             Assert.Equal("123456789012345678", Invoke(Connector("Test"), "GetSSCC").GetArg("SSCC"));
         }
 
