@@ -69,8 +69,8 @@ namespace Alnotor.Tests
             Assert.Equal("", token);
             Assert.Equal("", id);
             Assert.Null(user);
-            Assert.Contains("Error getting user token from " + LKConnectionSettings.AuthorizationFilePath, log);
-            Assert.Contains("Error getting user object from", log);
+            Assert.Contains("Ошибка чтения токена пользователя из файла " + LKConnectionSettings.AuthorizationFilePath, log);
+            Assert.Contains("Ошибка чтения информации о пользователе из файла", log);
         }
 
         [Fact]
@@ -91,12 +91,12 @@ namespace Alnotor.Tests
         {
             LKConnectionSettings.DeleteAuthorizationFile();
             var log = TestEnvironment.CaptureLog(() => Service().CreateOrChangeDatabase(Database("db1")).Wait());
-            Assert.Contains("[Debug] Database named 'Base db1' with ID 'db1' was not added to personal account. User is not authorized.", log);
+            Assert.Contains("[Debug] [Нет подключения к Личному кабинету]: База данных с названием \"Base db1\" и идентификатором \"db1\" не была добавлена в личный кабинет. Пользователь не авторизован.", log);
             Assert.Empty(_server.LK.Databases);
 
             LKConnectionSettings.SaveAlnotorUserInfoFile(new AlnotorUserInfo { UserToken = "token-1" });
             log = TestEnvironment.CaptureLog(() => Service("other/").DeleteDatabase(new DatabaseForDeletionDTO { DatabaseId = "db1" }).Wait());
-            Assert.Contains("Database with ID 'db1' was not deleted from personal account. Statuscode - 'NotFound'.", log);
+            Assert.Contains("База данных с идентификатором \"db1\" не была удалена из личного кабинета. Статус подключения - \"NotFound\".", log);
         }
 
         [Fact]
@@ -117,7 +117,7 @@ namespace Alnotor.Tests
         {
             Assert.Equal("account.example", new LKApiOptions(new CommonConfig()).LKAddress.Host);
             var log = TestEnvironment.CaptureLog(() => Assert.Throws<UriFormatException>(() => new LKApiOptions(new CommonConfig { LKAddress = "not an address" })));
-            Assert.Contains("Address not an address from common.config is not valid.", log);
+            Assert.Contains("Проверьте корректность определения адреса в файле not an address.", log);
             Assert.Throws<ArgumentNullException>(() => new LKApiOptions(null));
         }
     }
