@@ -72,7 +72,7 @@ namespace Alnotor.Tests
         public void EventsAreStoredInTheEncryptedFile()
         {
             Init(FileStorage());
-            Assert.True(Statistic.Instance.SendEvent(new SimpleEvent(Data("Rows", "A", ("Text", "x"), ("Number", 5), ("Builder", new StringBuilder("sb"))))));
+            Assert.True(Statistic.Instance.SendEvent(new SimpleEvent(Data("Rows", "A", ("Text", "x"), ("Number", 5), ("Builder", new StringBuilder("sb")), ("Long", 5L), ("Decimal", 1.5m)))));
             Assert.True(Statistic.Instance.SendEvent(new BaseMaxValueEvent(3, "Users", "MaxValues")));
             Assert.True(Statistic.Instance.SendEvent(new ComputerInfoEvent()));
             Assert.True(Statistic.Instance.SendEvent(new ComputerInfoEvent(false)));
@@ -84,6 +84,8 @@ namespace Alnotor.Tests
             Assert.Equal("x", Field(row, "Text"));
             Assert.Equal(5, Field(row, "Number"));
             Assert.Equal("sb", Field(row, "Builder"));
+            Assert.Equal(5L, Field(row, "Long"));
+            Assert.Equal(1.5m, Field(row, "Decimal"));
             Assert.Equal(3, Field(Row("MaxValues", "Users"), "Value"));
             Assert.Contains("ProcessorCount", (string)Field(Row("ComputerInfo", "OS(Environment)"), "Value"));
             Assert.NotNull(Row("Drive", "/(MB Avaliable/Total)"));
@@ -99,6 +101,12 @@ namespace Alnotor.Tests
 
             Assert.Equal("x", Field(memory.GetByField(memory.GetTable("Rows"), "Name", "A").Single(), "Text"));
             Assert.Equal(3, Field(memory.GetByField(memory.GetTable("MaxValues"), "Name", "Users").Single(), "Value"));
+
+            // Rows with a zero id added from several threads at once each get an id of their own
+            var numbered = memory.GetTable("Numbered");
+            var added = Enumerable.Range(0, 100000).Select(i => new DictionaryData("Numbered") { Id = new IDField("Id", 0) }).ToList();
+            added.AsParallel().ForAll(data => memory.Add(numbered, data, null));
+            Assert.DoesNotContain(added, data => data.Id == null);
         }
 
         [Fact]
@@ -192,6 +200,9 @@ namespace Alnotor.Tests
             Init(FileStorage(), additional: new YandexMetricaEventProcessor("key", false));
             Statistic.Instance.SendEvent(new SimpleEvent(Data("Plain", "P", ("F", "p"))));
             Assert.Equal("Event Plain {\"F\":\"p\",\"Name\":\"P\"}", File.ReadAllLines(TestEnvironment.YandexReports).Last());
+            // An item without fields (WMI gives none here) does not stop the event's later items
+            Statistic.Instance.SendEvent(new ComputerInfoEvent());
+            Assert.Contains(File.ReadAllLines(TestEnvironment.YandexReports), line => line.StartsWith("Event Drive "));
         }
 
         [Fact]

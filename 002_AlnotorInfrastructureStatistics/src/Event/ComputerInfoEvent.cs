@@ -102,7 +102,7 @@ namespace Alnotor.Infrastructure.Statistics.Event
             {
                 using (System.Management.ManagementObjectSearcher ObjSearcher = new System.Management.ManagementObjectSearcher("select * from Win32_ComputerSystem"))
                 {
-                    System.Management.ManagementObjectCollection ObjCollection = ObjSearcher.Get();
+                    using System.Management.ManagementObjectCollection ObjCollection = ObjSearcher.Get();
                     foreach (System.Management.ManagementObject Obj in ObjCollection)
                     {
                         string Mem = System.Convert.ToString(System.Math.Round(System.Convert.ToDouble(Obj.Properties["TotalPhysicalMemory"].Value) / 1048576 + 0, 0)) + " MB";
@@ -124,7 +124,7 @@ namespace Alnotor.Infrastructure.Statistics.Event
                 using (System.Management.ManagementObjectSearcher ObjSearcher = new System.Management.ManagementObjectSearcher("select * from Win32_OperatingSystem"))
                 {
 
-                    System.Management.ManagementObjectCollection ObjCollection = ObjSearcher.Get();
+                    using System.Management.ManagementObjectCollection ObjCollection = ObjSearcher.Get();
                     string text = "";
                     foreach (System.Management.ManagementObject obj in ObjCollection)
                     {
@@ -158,7 +158,7 @@ namespace Alnotor.Infrastructure.Statistics.Event
                 using (System.Management.ManagementObjectSearcher ObjSearcher = new System.Management.ManagementObjectSearcher("select * from Win32_Processor"))
                 {
 
-                    System.Management.ManagementObjectCollection ObjCollection = ObjSearcher.Get();
+                    using System.Management.ManagementObjectCollection ObjCollection = ObjSearcher.Get();
                     string text = "";
                     int count = 1;
                     foreach (System.Management.ManagementObject obj in ObjCollection)
@@ -214,13 +214,14 @@ namespace Alnotor.Infrastructure.Statistics.Event
             try
             {
 
-                using (Microsoft.Win32.RegistryKey installed_versions = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "").OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
+                using (Microsoft.Win32.RegistryKey base_key = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, ""))
+                using (Microsoft.Win32.RegistryKey installed_versions = base_key.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
                 {
                     foreach (string key_name in installed_versions.GetSubKeyNames())
                     {
                         if (key_name.StartsWith("v"))
                         {
-                            var key = installed_versions.OpenSubKey(key_name);
+                            using var key = installed_versions.OpenSubKey(key_name);
                             string name = (string)key.GetValue("Version", "");
                             var sp = key.GetValue("SP", "").ToString();
                             var install = key.GetValue("Install", "").ToString();
@@ -236,7 +237,7 @@ namespace Alnotor.Infrastructure.Statistics.Event
                             }
                             foreach (string sub_key_name in key.GetSubKeyNames())
                             {
-                                Microsoft.Win32.RegistryKey sub_key = key.OpenSubKey(sub_key_name);
+                                using Microsoft.Win32.RegistryKey sub_key = key.OpenSubKey(sub_key_name);
                                 name = (string)sub_key.GetValue("Version", "");
                                 if (name != "")
                                     sp = sub_key.GetValue("SP", "").ToString();

@@ -81,7 +81,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
                     }
 
                     if (!data.Fields.Any())
-                        return success;
+                        continue;
 
                     var param = data.Fields.ToDictionary(pair => pair.Key, pair => (pair.Value != null ? pair.Value : ""));
                     if (data.Id != null)

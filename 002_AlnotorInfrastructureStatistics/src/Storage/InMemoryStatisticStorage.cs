@@ -148,10 +148,10 @@ namespace Alnotor.Infrastructure.Statistics.Storage
                 IDField id = last.Id;
                 if (id == null || id.Value==null)
                     return id;
-                if (id.Value is int && (int)id.Value == 0)
-                    id.Value = incrementCount++;
                 lock (Rows)
                 {
+                    if (id.Value is int && (int)id.Value == 0)
+                        id.Value = incrementCount++;
                     if (exist != null)
                     {
                         if (exist.Value)

@@ -17,9 +17,11 @@ namespace Alnotor.Infrastructure.Statistics.Storage.SQLite
             var found = (type == null) ? "TEXT" : type.ToUpper();
             if (found == "INT")
                 return typeof(Int32);
+            if (found == "INTEGER")
+                return typeof(Int64);
             if (found == "REAL")
                 return typeof(double);
-            if (found == "DECIMAL")
+            if (found.StartsWith("DECIMAL"))
                 return typeof(decimal);
             if (found == "DATETIME")
                 return typeof(DateTime);
