@@ -15,11 +15,11 @@ namespace MobileSmartsShop15.InstallWizard
         private static readonly UIntPtr HKEY_LOCAL_MACHINE = new UIntPtr(0x80000002u);
 
         // KEY_QUERY_VALUE | KEY_WOW64_64KEY
-        private const int QUERY_VALUE_64 = 0x0201;
+        private const int QUERY_VALUE_64 = 0x0101;
         // KEY_READ | KEY_WOW64_64KEY
-        private const int READ_64 = 0x20219;
+        private const int READ_64 = 0x20119;
         // KEY_READ | KEY_WOW64_32KEY
-        private const int READ_32 = 0x20119;
+        private const int READ_32 = 0x20219;
 
         [DllImport("advapi32.dll", EntryPoint = "RegOpenKeyEx")]
         public static extern int RegOpenKeyEx_DllImport(UIntPtr hKey, string subKey, uint options, int sam, out IntPtr phkResult);

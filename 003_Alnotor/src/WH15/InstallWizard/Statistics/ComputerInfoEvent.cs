@@ -234,14 +234,14 @@ namespace WH15.InstallWizard.Statistics
             {
                 // An empty machine name makes OpenRemoteBaseKey open the local machine's
                 // HKEY_LOCAL_MACHINE.
-                var regBuildKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+                using var regBuildKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
                 using (var ndpKey = regBuildKey.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
                 {
                     foreach (var versionKeyName in ndpKey.GetSubKeyNames())
                     {
                         if (versionKeyName.StartsWith("v"))
                         {
-                            var versionKey = ndpKey.OpenSubKey(versionKeyName);
+                            using var versionKey = ndpKey.OpenSubKey(versionKeyName);
                             var version = (string) versionKey.GetValue("Version", "");
                             var sp      = versionKey.GetValue("SP", "").ToString();
                             var install = versionKey.GetValue("Install", "").ToString();
@@ -264,7 +264,7 @@ namespace WH15.InstallWizard.Statistics
 
                             foreach (var subKeyName in versionKey.GetSubKeyNames())
                             {
-                                var subKey = versionKey.OpenSubKey(subKeyName);
+                                using var subKey = versionKey.OpenSubKey(subKeyName);
                                 version = (string) subKey.GetValue("Version", "");
                                 // SP is refreshed only when the subkey has a Version, so a subkey
                                 // without one keeps the SP value left from before.

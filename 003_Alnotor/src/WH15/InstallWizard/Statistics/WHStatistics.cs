@@ -420,7 +420,7 @@ namespace WH15.InstallWizard.Statistics
         {
             try
             {
-                var key = Registry.LocalMachine.OpenSubKey(valuePath);
+                using var key = Registry.LocalMachine.OpenSubKey(valuePath);
                 object value = null;
                 if (key != null)
                     value = key.GetValue(valueName);
@@ -452,7 +452,7 @@ namespace WH15.InstallWizard.Statistics
                     FileName = utilPath,
                     Arguments = $"\"{_sqliteFilePath}\" {URL} \"{MACHINE_HARDWARE_ID}\""
                 };
-                Process.Start(startInfo);
+                Process.Start(startInfo)?.Dispose();
             }
             catch (Exception e)
             {
