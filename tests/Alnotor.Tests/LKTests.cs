@@ -79,6 +79,10 @@ namespace Alnotor.Tests
             Service().CreateOrChangeDatabase(Database("db1")).Wait();
             Assert.Contains("\"databaseName\":\"Base db1\"", _server.LK.Databases["db1"]);
 
+            // The old database stays when the account refuses the new one (the stand-in takes none without an id)
+            Service().ChangeDatabaseIfIdIsNew(new DatabaseForDeletionDTO { DatabaseId = "db1" }, Database(null)).Wait();
+            Assert.Equal(new[] { "db1" }, _server.LK.Databases.Keys);
+
             Service().ChangeDatabaseIfIdIsNew(new DatabaseForDeletionDTO { DatabaseId = "db1" }, Database("db2")).Wait();
             Assert.Equal(new[] { "db2" }, _server.LK.Databases.Keys);
 

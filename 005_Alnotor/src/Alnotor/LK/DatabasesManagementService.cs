@@ -24,7 +24,7 @@ namespace Alnotor.LK
             };
         }
 
-        public async Task CreateOrChangeDatabase(DatabaseDTO databaseInfo)
+        public async Task<bool> CreateOrChangeDatabase(DatabaseDTO databaseInfo)
         {
             var token = LKConnectionSettings.GetUserToken();
 
@@ -46,11 +46,14 @@ namespace Alnotor.LK
                 if (response.StatusCode != System.Net.HttpStatusCode.OK)
                 {
                     Log.Write(string.Format(TR.Translate("ClLkDb-1", "Database named '{0}' with ID '{1}' was not added to personal account. Statuscode - '{2}'."), databaseInfo.DatabaseName, databaseInfo.DatabaseId, response.StatusCode));
+                    return false;
                 }
+                return true;
             }
             else
             {
                 Log.Write(string.Format(TR.Translate("ClLkDb-2", "Database named '{0}' with ID '{1}' was not added to personal account. User is not authorized."), databaseInfo.DatabaseName, databaseInfo.DatabaseId), Log.LogType.Debug);
+                return false;
             }
         }
 
@@ -86,8 +89,8 @@ namespace Alnotor.LK
 
         public async Task ChangeDatabaseIfIdIsNew(DatabaseForDeletionDTO oldDatabaseInfo, DatabaseDTO newDatabaseInfo)
         {
-            await CreateOrChangeDatabase(newDatabaseInfo);
-            await DeleteDatabase(oldDatabaseInfo);
+            if (await CreateOrChangeDatabase(newDatabaseInfo))
+                await DeleteDatabase(oldDatabaseInfo);
         }
     }
 }

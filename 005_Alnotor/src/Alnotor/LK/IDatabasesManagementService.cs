@@ -5,9 +5,9 @@ namespace Alnotor.LK
 {
     public interface IDatabasesManagementService
     {
-        Task CreateOrChangeDatabase(DatabaseDTO databaseInfo);
+        Task<bool> CreateOrChangeDatabase(DatabaseDTO databaseInfo);
         Task DeleteDatabase(DatabaseForDeletionDTO databaseInfo);
-        /// <summary>Отправляет запрос на добавление или изменение новой базы данных в Личном кабинете, затем запрос на удаление старой</summary>
+        /// <summary>Отправляет запрос на добавление или изменение новой базы данных в Личном кабинете, затем, если новая принята, запрос на удаление старой</summary>
         Task ChangeDatabaseIfIdIsNew(DatabaseForDeletionDTO oldDatabaseInfo, DatabaseDTO newDatabaseInfo);
     }
 }
