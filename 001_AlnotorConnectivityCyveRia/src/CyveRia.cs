@@ -372,9 +372,9 @@ namespace Alnotor.Connectivity.CyveRia
             ref DocumentItemCollection uniteToDell)
         {
             DocumentItemCollection itemsKM = new DocumentItemCollection();
+            List<string> uids = new List<string>();
             try
             {
-                List<string> uids = new List<string>();
                 RowCollection rows = new RowCollection();
                 using (var remainsCommon = Remains.OpenTable())
                 {
@@ -395,7 +395,7 @@ namespace Alnotor.Connectivity.CyveRia
                         {
                             string KM = GetSgtinCodeFromRow(row);
                             if (string.IsNullOrEmpty(KM))
-                                break;
+                                continue;
 
                             DocumentItem item = itemUnite.Clone();
 
@@ -419,7 +419,9 @@ namespace Alnotor.Connectivity.CyveRia
             }
             catch (Exception ex)
             {
-                Log.Write("CyveRiaConnector::Исходная Коллекция не получена", Log.LogType.Error);
+                Log.Write("CyveRiaConnector::Исходная Коллекция не получена", ex);
+                // строки упаковок, марки которых не взяты, остаются в общей таблице
+                codes.IntersectWith(uids);
             }
             return itemsKM;
         }
@@ -533,7 +535,7 @@ namespace Alnotor.Connectivity.CyveRia
                                                 kmCollection.Add(item);
                                             }
                                             else
-                                                break;
+                                                continue;
                                         }
                                         catch (Exception ex)
                                         {

@@ -87,7 +87,7 @@ namespace Alnotor.Connectivity.CyveRia
         /// Sends one DELETE per code, each on a fresh connection, and sums the affected rows. The
         /// deletes are separate statements, so the first exception ends the loop while earlier
         /// deletions stay done. For example, if the third code fails after the first two removed 4
-        /// rows, the method returns 4. An empty set returns 0.
+        /// rows, the method returns -1. An empty set returns 0.
         /// </summary>
         public int DeleteRowsByUnitesCodes(HashSet<string> codes)
         {
@@ -114,6 +114,7 @@ namespace Alnotor.Connectivity.CyveRia
             catch (Exception ex)
             {
                 Log.Write("CyveRiaConnector::" + "Не удалось очистить таблицу - " + Name, ex);
+                result = -1;
             }
             return result;
         }

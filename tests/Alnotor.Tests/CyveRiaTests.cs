@@ -149,7 +149,7 @@ namespace Alnotor.Tests
 
             InvokeResult result = null;
             var log = TestEnvironment.CaptureLog(() => result = Invoke(Connector(ServerUri), "GetSSCC", userId: null));
-            Assert.Empty(result);
+            Assert.Equal("Параметры не заданы", result.GetArg("Error"));
             Assert.Contains("GetSSCC - не заданы обязательные параметры", log);
         }
 
@@ -230,6 +230,18 @@ namespace Alnotor.Tests
             Assert.Equal(new[] { "M9", "M1", "M2", "M4" }, Marks(doc.CurrentItems));
             Assert.Equal(new[] { "other,U3,M5" }, Execute(CommonTable("Остатки"), "SELECT * FROM Остатки"));
             Assert.Equal(new[] { "other,U3" }, Execute(CommonTable("ТранспортныеУпаковки"), "SELECT * FROM ТранспортныеУпаковки"));
+        }
+
+        [Fact]
+        public void DocumentFinishedOnlineKeepsTheRowsOfUnitsWhoseMarksWereNotRead()
+        {
+            MakeCommonTables();
+            // Without the host's description of Остатки its rows cannot be read, but they can still be deleted
+            Warehouse.Environment.Tables.Remove(Warehouse.Environment.Tables.FindByName("Остатки"));
+            var log = TestEnvironment.CaptureLog(() => Connector("Test").DocumentFinished(new DeviceInfo(), "*", Read("finished-online")));
+
+            Assert.Contains("Исходная Коллекция не получена System.NullReferenceException", log);
+            Assert.Equal(new[] { "other,U2,M4", "other,U3,M5" }, Execute(CommonTable("Остатки"), "SELECT * FROM Остатки"));
         }
 
         [Fact]

@@ -80,7 +80,9 @@ namespace Alnotor.Connectivity.CyveRia.Invoke
                                 connector.MessageLoggerCyveRia.LogMessageBody(websMessage, "Get", DOCUMENT_TYPE, ARG_ERROR);
                             }
 
+                            result.AddArg(ARG_ERROR, ex.Message);
                             Log.Write("Ошибка выполнение CyveRiaConnector::InvokeMethod:GetSSCC", ex);
+                            return result;
                         }
 
                         if (connector.MessageLogs)
@@ -105,11 +107,13 @@ namespace Alnotor.Connectivity.CyveRia.Invoke
                     catch (Exception ex)
                     {
                         Log.Write("Ошибка выполнение CyveRiaConnector::InvokeMethod:GetSSCC", ex);
+                        result.AddArg(ARG_ERROR, ex.Message);
                     }
                 }
                 else
                 {
                     Log.Write("Ошибка выполнение CyveRiaConnector::InvokeMethod:GetSSCC - не заданы обязательные параметры");
+                    result.AddArg(ARG_ERROR, "Параметры не заданы");
                 }
             }
             catch (Exception ex)
