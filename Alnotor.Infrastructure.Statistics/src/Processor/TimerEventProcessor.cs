@@ -115,7 +115,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
                         {
                             _collector.MaxCapacity = _regulator.GetMaxCapacity();
                         }
-                        var started = _timer.Change(interval, -1);
+                        var started = _timer.Change(interval, Timeout.Infinite);
                         _timeStarted = started;
                     }
                 }
@@ -133,7 +133,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
         {
             lock (_lockObject)
             {
-                _timer.Change(-1, -1);
+                _timer.Change(Timeout.Infinite, Timeout.Infinite);
                 _timeStarted = false;
             }
         }
@@ -180,7 +180,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
                                 catch { }
                             }
 
-                            var maxEventPerInteraction = (_regulator == null ? MAX_EVENT_PER_ITERATION : _regulator.GetMaxEventPerIteration());
+                            var maxEventPerIteration = (_regulator == null ? MAX_EVENT_PER_ITERATION : _regulator.GetMaxEventPerIteration());
 
                             if (this.Storage != null)
                             {
@@ -189,7 +189,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
                                 {
                                     var first = true;
                                     var cp = new CancelationProcess();
-                                    foreach (var evnt in ProcessList(maxEventPerInteraction, cp))
+                                    foreach (var evnt in ProcessList(maxEventPerIteration, cp))
                                     {
                                         if (first)
                                         {
@@ -276,9 +276,8 @@ namespace Alnotor.Infrastructure.Statistics.Processor
                 if (evnt == null) continue;
 
                 //агрегирование однотипных событий в режиме async (кэширование и пачками отсылка)
-                if (evnt is IAggregateEvent)
+                if (evnt is IAggregateEvent agr)
                 {
-                    var agr = evnt as IAggregateEvent;
                     if (!string.IsNullOrEmpty(agr.Name))
                     {
                         //агрегируем
@@ -286,7 +285,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
                         {
                             try
                             {
-                                var c = ((IAggregateEvent)evnt).Aggregate(aggr[agr.Name]);
+                                var c = agr.Aggregate(aggr[agr.Name]);
                                 if (c == null)
                                     aggr.Remove(agr.Name);
                                 else
@@ -297,7 +296,7 @@ namespace Alnotor.Infrastructure.Statistics.Processor
                         }
                         else
                         {
-                            aggr.Add(agr.Name, (IAggregateEvent)evnt);
+                            aggr.Add(agr.Name, agr);
 
                             continue;
                         }

@@ -114,7 +114,7 @@ namespace Alnotor.Infrastructure.Statistics.Sender
                 {
                     DateTime date;
                     var strDate = storage.GetLoacalVar(LAST_DATE_VAR);
-                    if (strDate != null && strDate != null)
+                    if (strDate != null)
                     {
                         if (DateTime.TryParse(strDate, out date)) return date;
                         storage.StoreLocalVar(LAST_DATE_VAR, DateTime.Now.ToString(), false);

@@ -15,14 +15,14 @@ namespace Alnotor.Infrastructure.Statistics.Storage
         /// Создает данные для обновления таблицы
         /// </summary>
         /// <param name="table">Таблица</param>
-        /// <param name="aggreagte">Метод для аггрегации данных</param>
+        /// <param name="aggregate">Метод для аггрегации данных</param>
         /// <param name="onFinish">Вызов, после обработки данных</param>
-        public DictionaryAggregateData(string table, Action<string,object> aggreagte, Action onFinish = null)
+        public DictionaryAggregateData(string table, Action<string,object> aggregate, Action onFinish = null)
         {
             Table = table;
             Dictionary = new Dictionary<string, object>();            
             Fields = Dictionary;            
-            _act = aggreagte;
+            _act = aggregate;
             Replace = false;
             _onFinish = onFinish;
         }
@@ -154,13 +154,13 @@ namespace Alnotor.Infrastructure.Statistics.Storage
         /// </summary>
         /// <param name="tableName">Имя таблицы</param>
         /// <param name="group">Группа</param>
-        /// <param name="curentInt">Значение</param>
-        /// <param name="curentIntMax">Максимальное значение</param>
+        /// <param name="currentValue">Значение</param>
+        /// <param name="currentValueMax">Максимальное значение</param>
         /// <returns>Обновляемая запись</returns>
-        public static IAggregateData CreateDoubleAVGCounter(string tableName, string group, double curentInt, double curentIntMax)
+        public static IAggregateData CreateDoubleAVGCounter(string tableName, string group, double currentValue, double currentValueMax)
         {
-            if (curentInt > curentIntMax)
-                curentIntMax = curentInt;
+            if (currentValue > currentValueMax)
+                currentValueMax = currentValue;
             DictionaryAggregateData data = null;
             bool removeMax = false;
             double prevAvg = 0;
@@ -171,7 +171,7 @@ namespace Alnotor.Infrastructure.Statistics.Storage
                     case "MaxValue":
                         {
                             double max = Convert.ToDouble(v);
-                            if (max - curentIntMax >= 0)
+                            if (max - currentValueMax >= 0)
                             {
                                 removeMax = true;
                             }
@@ -192,18 +192,18 @@ namespace Alnotor.Infrastructure.Statistics.Storage
                 }
                 if(prevAvg > 0)
                 {
-                    var avg = Math.Round((prevAvg+curentInt)/2,2);
+                    var avg = Math.Round((prevAvg+currentValue)/2,2);
                     data.Add("AVG", avg);
                 }
                 else
-                    data.Add("AVG", curentInt);
+                    data.Add("AVG", currentValue);
             });
 
             data.Id = new IDField("Name", group);
-            data.Add("Value", curentInt);
+            data.Add("Value", currentValue);
             var date = DateTime.Now;
             data.Add("ValueDate", date);
-            data.Add("MaxValue", curentIntMax);
+            data.Add("MaxValue", currentValueMax);
             data.Add("MaxValueDate", date);
             data.Add("AVG", 0);
 
@@ -291,8 +291,8 @@ namespace Alnotor.Infrastructure.Statistics.Storage
             Int32 prevWeekAvg = 0;
             Int32 prevMonthAvg = 0;
             Int32 prevAvg = 0;
-            DictionaryAggregateData data2 = null;
-            data2 = new DictionaryAggregateData(tableName, (k, v) =>
+            DictionaryAggregateData data = null;
+            data = new DictionaryAggregateData(tableName, (k, v) =>
             {
                 switch (k)
                 {
@@ -344,30 +344,30 @@ namespace Alnotor.Infrastructure.Statistics.Storage
                 {
                     if (replace)
                     {
-                        data2.Add("Value", value);
+                        data.Add("Value", value);
                     }
                     else
-                        data2.Add("Value", lastValue + value);
+                        data.Add("Value", lastValue + value);
                     if (prevAvg != 0)
                     {
-                        data2.Remove("LastDayValue");
-                        data2.Remove("ValueDateTime");
-                        data2.Remove("AVG");
-                        data2.Remove("WeekAVGValue");
-                        data2.Remove("MonthAVGValue");
-                        data2.Remove("WeekValueDateTime");
-                        data2.Remove("MonthValueDateTime");
+                        data.Remove("LastDayValue");
+                        data.Remove("ValueDateTime");
+                        data.Remove("AVG");
+                        data.Remove("WeekAVGValue");
+                        data.Remove("MonthAVGValue");
+                        data.Remove("WeekValueDateTime");
+                        data.Remove("MonthValueDateTime");
                     }
                 } 
                 else
                 {
-                    data2.Add("LastDayValue", lastValue);
+                    data.Add("LastDayValue", lastValue);
                     var avg = 0;
                     if (prevAvg == 0)
                         avg = lastValue;
                     else
                         avg = (prevAvg + lastValue ) / 2;
-                    data2.Add("AVG", avg);
+                    data.Add("AVG", avg);
                     if(!changeWeek)
                     {
                         if (prevWeekAvg == 0)
@@ -376,8 +376,8 @@ namespace Alnotor.Infrastructure.Statistics.Storage
                         }
                         else
                             avg = (prevWeekAvg+lastValue) / 2;
-                        data2.Add("WeekAVGValue", avg);
-                        data2.Remove("WeekValueDateTime");
+                        data.Add("WeekAVGValue", avg);
+                        data.Remove("WeekValueDateTime");
                     }
                     if (!changeMonth)
                     {
@@ -387,23 +387,23 @@ namespace Alnotor.Infrastructure.Statistics.Storage
                         }
                         else
                             avg = (prevMonthAvg + lastValue) / 2;
-                        data2.Add("MonthAVGValue", avg);
-                        data2.Remove("MonthValueDateTime");
+                        data.Add("MonthAVGValue", avg);
+                        data.Remove("MonthValueDateTime");
                     }
                 }
             });
 
-            data2.Id = new IDField("Name", group);
-            data2.Add("ValueDateTime", dayStr);
-            data2.Add("Value", value);
-            data2.Add("LastDayValue", 0);
-            data2.Add("WeekValueDateTime", weekStr);
-            data2.Add("WeekAVGValue", 0);
-            data2.Add("MonthValueDateTime", monthStr);
-            data2.Add("MonthAVGValue", 0);
-            data2.Add("AVG", 0);
+            data.Id = new IDField("Name", group);
+            data.Add("ValueDateTime", dayStr);
+            data.Add("Value", value);
+            data.Add("LastDayValue", 0);
+            data.Add("WeekValueDateTime", weekStr);
+            data.Add("WeekAVGValue", 0);
+            data.Add("MonthValueDateTime", monthStr);
+            data.Add("MonthAVGValue", 0);
+            data.Add("AVG", 0);
 
-            return data2;
+            return data;
         }
     }
 }

@@ -3,7 +3,7 @@ using System;
 namespace Alnotor.Infrastructure.Statistics.Storage.SQLite
 {
     /// <summary>
-    /// Вспомогательные методы SQLitwer
+    /// Вспомогательные методы SQLite
     /// </summary>
     public static class SQLiteTypeHelper
     {
@@ -28,7 +28,7 @@ namespace Alnotor.Infrastructure.Statistics.Storage.SQLite
             if (found == "BLOB")
                 return typeof(byte[]);
             else
-                return Type.GetType("System.String");
+                return typeof(string);
         }
 
         /// <summary>
