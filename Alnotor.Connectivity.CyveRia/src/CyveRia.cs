@@ -138,7 +138,7 @@ namespace Alnotor.Connectivity.CyveRia
             {
                 Log.Write($"CyveRiaConnector: Не инициализирован - {AppInstance.AppName}", exception);
 
-                (this as ConnectorBase).Deinitialize();
+                Deinitialize();
             }
         }
 
@@ -767,10 +767,6 @@ namespace Alnotor.Connectivity.CyveRia
                             if (!row.Contains("noChildren"))
                             {
                                 row.SetField("noChildren", true);
-                            }
-                            else
-                            {
-                                var noChildren = row.GetField("noChildren");
                             }
                         }                        
                     }

@@ -57,9 +57,6 @@ namespace Alnotor.Connectivity.CyveRia
             {
                 var uniteFilter = new SQLiteFieldValue(UniteField, code);
                 var filters = new List<SQLiteFieldValue> { uniteFilter };
-                var selectedFields = new List<string>();
-                selectedFields.Add(MarkField);
-                selectedFields.Add(UniteField);
                 var rowValuesResult = Select(filters);
                 foreach (var rowValue in rowValuesResult)
                 {

@@ -3,9 +3,7 @@ using System;
 using Newtonsoft.Json.Linq;
 
 using Alnotor.Connectivity.CyveRia.Model;
-
-using AR = Alnotor.Warehouse.InvokeResult;
-using Model = Alnotor.Connectivity.CyveRia.Model;
+using Alnotor.Warehouse;
 
 namespace Alnotor.Connectivity.CyveRia.Invoke
 {
@@ -18,9 +16,9 @@ namespace Alnotor.Connectivity.CyveRia.Invoke
         const string ARG_ERROR = "Error";
         const string DOCUMENT_TYPE = "getNewSSCC";
 
-        public static AR Process(object[] args, Connectivity.CyveRia.CyveRia connector)
+        public static InvokeResult Process(object[] args, Connectivity.CyveRia.CyveRia connector)
         {
-            AR result = new AR(false);
+            InvokeResult result = new InvokeResult(false);
             
             try
             {
