@@ -506,8 +506,8 @@ namespace Alnotor.Infrastructure
                             xmlDoc = new XmlDocument();
                             xmlDoc.Load(stream);
 
-                            XmlNode xn7 = xmlDoc.SelectSingleNode("update/version");
-                            vs = new Version(xn7.InnerText);
+                            XmlNode xnUpdateVersion = xmlDoc.SelectSingleNode("update/version");
+                            vs = new Version(xnUpdateVersion.InnerText);
 
                             //В узле принудительного обновления forced проверим тег forced и для пометки обязательного обновления
                             XmlNode xnr = xmlDoc.SelectSingleNode("update/forced");

@@ -112,7 +112,7 @@ namespace WH15.InstallWizard.Statistics
                         // TotalPhysicalMemory is in bytes, so dividing by 1024*1024 and rounding
                         // to whole units gives megabytes. For example, 8589934592 bytes becomes
                         // "8192 MB".
-                        var megs_physical = Convert.ToString(Math.Round(Convert.ToDouble(((ManagementObject)ins).Properties["TotalPhysicalMemory"].Value) / (1024 * 1024), 0)) + " MB";
+                        var megs_physical = Convert.ToString(Math.Round(Convert.ToDouble(ins.Properties["TotalPhysicalMemory"].Value) / (1024 * 1024), 0)) + " MB";
                         data.Add("Value", megs_physical);
                     }
                 }
@@ -137,20 +137,20 @@ namespace WH15.InstallWizard.Statistics
             {
                 using (var searcher = new ManagementObjectSearcher("select * from Win32_OperatingSystem"))
                 {
-                    var sb = "";
+                    var text = "";
 
                     foreach (ManagementObject mo in searcher.Get())
                     {
                         if (mo["Caption"] != null)
-                            sb += "Operating System Name: " + mo["Caption"].ToString() + "\n";
+                            text += "Operating System Name: " + mo["Caption"].ToString() + "\n";
 
                         if (mo["OSArchitecture"] != null)
-                            sb += "Operating System Architecture: " + mo["OSArchitecture"].ToString() + "\n";
+                            text += "Operating System Architecture: " + mo["OSArchitecture"].ToString() + "\n";
 
                         if (mo["CSDVersion"] != null)
-                            sb += "Operating System Service Pack: " + mo["CSDVersion"].ToString() + "\n";
+                            text += "Operating System Service Pack: " + mo["CSDVersion"].ToString() + "\n";
                     }
-                    data.Add("Value", sb);
+                    data.Add("Value", text);
                 }
             }
             catch { }
@@ -166,19 +166,19 @@ namespace WH15.InstallWizard.Statistics
             {
                 using (var searcher = new ManagementObjectSearcher("select * from Win32_Processor"))
                 {
-                    var sb  = "";
+                    var text = "";
                     var num = 1;
 
                     // Each processor instance gets a 1-based label, so two processors give "CPU1:
                     // name" and "CPU2: name" on separate lines.
                     foreach (ManagementObject mo in searcher.Get())
                     {
-                        sb += "CPU" + (num++).ToString() + ": ";
-                        sb += mo["Name"].ToString();
-                        sb += "\n";
+                        text += "CPU" + (num++).ToString() + ": ";
+                        text += mo["Name"].ToString();
+                        text += "\n";
                     }
 
-                    data.Add("Value", sb);
+                    data.Add("Value", text);
                 }
             }
             catch { }

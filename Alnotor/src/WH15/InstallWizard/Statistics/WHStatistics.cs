@@ -315,10 +315,10 @@ namespace WH15.InstallWizard.Statistics
                     Statistic.Instance.SendEvent(yandexMetricaEvent);
                     
                     //TimeSpent добавляется в YM отдельным event изза тупого экранирования каждого value как строки
-                    YandexMetricaData yandexMetrica2 = new YandexMetricaData(pageTableName);
-                    yandexMetrica2.SetNestedValue(nestedValuePath, page.Value.TotalSeconds);
-                    yandexMetrica2.LinkFieldsToNestedData("TimeSpent", page.Value.TotalSeconds);
-                    yandexMetricaEvent = new YandexMetricaEvent(yandexMetrica2);
+                    YandexMetricaData yandexMetricaTimeSpent = new YandexMetricaData(pageTableName);
+                    yandexMetricaTimeSpent.SetNestedValue(nestedValuePath, page.Value.TotalSeconds);
+                    yandexMetricaTimeSpent.LinkFieldsToNestedData("TimeSpent", page.Value.TotalSeconds);
+                    yandexMetricaEvent = new YandexMetricaEvent(yandexMetricaTimeSpent);
                     
                     // The database row goes out before the second Yandex Metrica event; the first
                     // one was already sent above.
